@@ -46,11 +46,11 @@ namespace BrabeRex.Lite
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             var part = target + ".part";
             var existing = new FileInfo(part);
-            // A part as long as the file is only checked; a longer one starts over.
-            long offset = existing.Exists && existing.Length <= size ? existing.Length : 0;
-            if (offset < size || !existing.Exists)
+            // A part as long as the file is only checked; a shorter one is resumed and a longer
+            // one starts over.
+            if (!existing.Exists || existing.Length != size)
             {
-                await ReceiveAsync(source, part, offset, size, token, progress).ConfigureAwait(false);
+                await ReceiveAsync(source, part, existing.Exists && existing.Length < size ? existing.Length : 0, size, token, progress).ConfigureAwait(false);
             }
             if (!await MatchesAsync(part, size, sha256, token).ConfigureAwait(false))
             {
