@@ -60,7 +60,7 @@ namespace BrabeRex.Lite
             var target = FileInspection.Resolve(folder, "BrabeRexLite-" + version + ".exe");
             using (var download = handler == null ? new DownloadClient() : new DownloadClient(handler()))
             {
-                await download.FetchAsync(source, target, size, sha256, token, n => progress(UiText.Get("Обновление Lite: ") + n + " / " + size)).ConfigureAwait(false);
+                await download.FetchAsync(source, target, size, sha256, token, n => progress(UiText.Get("Обновление Lite: ") + version + " — " + n + " / " + size)).ConfigureAwait(false);
             }
             downloaded = target;
             return true;

@@ -26,7 +26,7 @@ namespace BrabeRex.Lite.Tests
             var progress = new System.Collections.Generic.List<string>();
             Assert.True(await Publish("1.0.3").Prepare(CancellationToken.None, progress.Add));
             Assert.Equal(exe, File.ReadAllBytes(Path.Combine(folder, "BrabeRexLite-1.0.3.exe")));
-            Assert.Equal(UiText.Get("Обновление Lite: ") + "5 / 5", progress[progress.Count - 1]);
+            Assert.Equal(UiText.Get("Обновление Lite: ") + "1.0.3 — 5 / 5", progress[progress.Count - 1]);
         }
 
         [Fact]
