@@ -466,41 +466,47 @@ namespace BrabeRex.Lite
                 // By default every existing file is deleted. Extracted files below then overwrite
                 // or cancel these entries.
                 foreach (var folder in folders) foreach (var file in SafeFiles(addonRoot, folder, token)) changes.Add(file, new FileChange { Path = file });
-                if (!uninstall)
+                string extract = null;
+                try
                 {
-                    progress(UiText.Get("Скачивание аддона: ") + package.Title);
-                    var archive = FileInspection.Resolve(Store, "downloads/" + package.Sha256 + ".zip");
-                    using (var download = downloader())
+                    if (!uninstall)
                     {
-                        // The remote size is capped at 512 MiB before the download starts.
-                        long size = await download.SizeAsync(package.Archive, 512L * 1024 * 1024, token).ConfigureAwait(false);
-                        await download.FetchAsync(package.Archive, archive, size, package.Sha256, token, n => progress(package.Title + " — " + n + " / " + size)).ConfigureAwait(false);
-                    }
-                    var mappings = AddonArchive.Extract(archive, package.Sha256, package, FileInspection.Resolve(Path.GetDirectoryName(Store), "x/" + Guid.NewGuid().ToString("N")), token);
-                    foreach (var mapping in mappings)
-                        foreach (var extracted in SafeFiles(Path.GetDirectoryName(mapping.Value), Path.GetFileName(mapping.Value), token))
+                        progress(UiText.Get("Скачивание аддона: ") + package.Title);
+                        var archive = FileInspection.Resolve(Store, "downloads/" + package.Sha256 + ".zip");
+                        using (var download = downloader())
                         {
-                            var source = FileInspection.Resolve(Path.GetDirectoryName(mapping.Value), extracted);
-                            // The folder name from the mapping key replaces the first segment of
-                            // the extracted path.
-                            var relative = mapping.Key + extracted.Substring(extracted.IndexOf('/'));
-                            var sourceHash = await FileInspection.HashAsync(source, token, null).ConfigureAwait(false);
-                            var target = FileInspection.Resolve(addonRoot, relative);
-                            bool sameExistingFile = File.Exists(target) && await FileInspection.HashAsync(target, token, null).ConfigureAwait(false) == sourceHash;
-                            // Identical files are dropped from the change set entirely, so they
-                            // are neither deleted nor backed up again.
-                            if (sameExistingFile) changes.Remove(relative); else
-                                changes[relative] = new FileChange { Path = relative, Replacement = source, Sha256 = sourceHash };
+                            // The remote size is capped at 512 MiB before the download starts.
+                            long size = await download.SizeAsync(package.Archive, 512L * 1024 * 1024, token).ConfigureAwait(false);
+                            await download.FetchAsync(package.Archive, archive, size, package.Sha256, token, n => progress(package.Title + " — " + n + " / " + size)).ConfigureAwait(false);
                         }
-                    state[package.Id] = new JObject { ["hash"] = package.Sha256, ["version"] = package.Version, ["sourceUrl"] = package.Archive.AbsoluteUri, ["revision"] = package.Revision, ["folders"] = new JArray(package.Folders), ["installedAt"] = DateTime.UtcNow.ToString("O") };
+                        var mappings = AddonArchive.Extract(archive, package.Sha256, package, extract = FileInspection.Resolve(Path.GetDirectoryName(Store), "x/" + Guid.NewGuid().ToString("N")), token);
+                        foreach (var mapping in mappings)
+                            foreach (var extracted in SafeFiles(Path.GetDirectoryName(mapping.Value), Path.GetFileName(mapping.Value), token))
+                            {
+                                var source = FileInspection.Resolve(Path.GetDirectoryName(mapping.Value), extracted);
+                                // The folder name from the mapping key replaces the first segment of
+                                // the extracted path.
+                                var relative = mapping.Key + extracted.Substring(extracted.IndexOf('/'));
+                                var sourceHash = await FileInspection.HashAsync(source, token, null).ConfigureAwait(false);
+                                var target = FileInspection.Resolve(addonRoot, relative);
+                                bool sameExistingFile = File.Exists(target) && await FileInspection.HashAsync(target, token, null).ConfigureAwait(false) == sourceHash;
+                                // Identical files are dropped from the change set entirely, so they
+                                // are neither deleted nor backed up again.
+                                if (sameExistingFile) changes.Remove(relative); else
+                                    changes[relative] = new FileChange { Path = relative, Replacement = source, Sha256 = sourceHash };
+                            }
+                        state[package.Id] = new JObject { ["hash"] = package.Sha256, ["version"] = package.Version, ["sourceUrl"] = package.Archive.AbsoluteUri, ["revision"] = package.Revision, ["folders"] = new JArray(package.Folders), ["installedAt"] = DateTime.UtcNow.ToString("O") };
+                    }
+                    else state[package.Id] = new JObject { ["removed"] = true, ["folders"] = new JArray() };
+                    progress(UiText.Get("Применение аддона с резервной копией…"));
+                    token.ThrowIfCancellationRequested(); ClientLease.CheckProcesses();
+                    // The state is passed to the transaction as its receipt, which appears to be how
+                    // it is saved together with the files. With no file changes it is written
+                    // directly.
+                    if (changes.Count > 0) ApplySafely(AddonTransaction, changes.Values, token, state); else SaveObject(FileInspection.Resolve(Store, "addons/state.json"), state);
                 }
-                else state[package.Id] = new JObject { ["removed"] = true, ["folders"] = new JArray() };
-                progress(UiText.Get("Применение аддона с резервной копией…"));
-                token.ThrowIfCancellationRequested(); ClientLease.CheckProcesses();
-                // The state is passed to the transaction as its receipt, which appears to be how
-                // it is saved together with the files. With no file changes it is written
-                // directly.
-                if (changes.Count > 0) ApplySafely(AddonTransaction, changes.Values, token, state); else SaveObject(FileInspection.Resolve(Store, "addons/state.json"), state);
+                // The extracted copy is not needed once the change is applied or has failed.
+                finally { if (extract != null && Directory.Exists(extract)) Directory.Delete(extract, true); }
                 SynchronizeAddonState();
                 // Pruning runs after the apply step, removing folders left empty by deletions.
                 foreach (var folder in folders) PruneEmpty(addonRoot, folder);
