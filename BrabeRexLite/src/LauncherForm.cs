@@ -71,9 +71,9 @@ namespace BrabeRex.Lite
             PictureBox logo = new PictureBox { Image = Image.FromFile(Path.Combine(Application.StartupPath, "assets", "emblem.png")), SizeMode = PictureBoxSizeMode.Zoom, Width = 110, Dock = DockStyle.Left, BackColor = Color.Transparent };
             Label title = new Label { Text = UiText.Get("brabeRex  LITE\nБольше приключений. Меньше рутины."), Font = new Font("Segoe UI", 16.0f, FontStyle.Bold), ForeColor = gold, AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.Transparent };
             hero.Controls.Add(title); hero.Controls.Add(logo);
-            TableLayoutPanel content = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(0, 6, 0, 4) };
-            content.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            content.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180));
+            TableLayoutPanel folderRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(0, 6, 0, 4) };
+            folderRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            folderRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180));
             Button choose = Button(UiText.Get("Папка игры"), async delegate
             {
                 FolderBrowserDialog picker = new FolderBrowserDialog { Description = UiText.Get("Выберите папку клиента или отдельную пустую папку для установки"), ShowNewFolderButton = true };
@@ -82,28 +82,28 @@ namespace BrabeRex.Lite
                 using (picker) { if (picker.ShowDialog(this) != DialogResult.OK) return; folder.Text = picker.SelectedPath; SaveSettings(); }
                 await Run(InspectSelectedGame);
             }); choose.Dock = DockStyle.Fill; choose.Margin = new Padding(4, 0, 4, 0);
-            content.Controls.Add(folder); content.Controls.Add(choose, 1, 0);
-            Panel game = new Panel { Text = UiText.Get("Игра"), BackColor = panel, Padding = new Padding(12) };
-            TableLayoutPanel instructions = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, ColumnCount = 1 };
-            instructions.RowStyles.Add(new RowStyle(SizeType.Absolute, 62)); instructions.RowStyles.Add(new RowStyle(SizeType.Absolute, 44)); instructions.RowStyles.Add(new RowStyle(SizeType.Absolute, 94)); instructions.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-            instructions.Controls.Add(new Label { Text = UiText.Get("Установка и обновление клиента\nПроверенные файлы переиспользуются. Прерванная загрузка продолжается после повторного запуска."), Dock = DockStyle.Fill, ForeColor = Color.WhiteSmoke });
-            FlowLayoutPanel locale = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
-            gameLocale = Button("", ChooseGameLanguage, false); gameLocale.Width = 235; locale.Controls.Add(gameLocale);
-            instructions.Controls.Add(locale);
-            FlowLayoutPanel games = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, WrapContents = true };
+            folderRow.Controls.Add(folder); folderRow.Controls.Add(choose, 1, 0);
+            Panel gamePage = new Panel { Text = UiText.Get("Игра"), BackColor = panel, Padding = new Padding(12) };
+            TableLayoutPanel gameLayout = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, ColumnCount = 1 };
+            gameLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 62)); gameLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 44)); gameLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 94)); gameLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            gameLayout.Controls.Add(new Label { Text = UiText.Get("Установка и обновление клиента\nПроверенные файлы переиспользуются. Прерванная загрузка продолжается после повторного запуска."), Dock = DockStyle.Fill, ForeColor = Color.WhiteSmoke });
+            FlowLayoutPanel localeRow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
+            gameLocale = Button("", ChooseGameLanguage, false); gameLocale.Width = 235; localeRow.Controls.Add(gameLocale);
+            gameLayout.Controls.Add(localeRow);
+            FlowLayoutPanel gameButtons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, WrapContents = true };
             // Without a folder, the main button opens the folder picker instead of starting an
             // operation.
             gameAction = Button("", delegate { if (!string.IsNullOrWhiteSpace(folder.Text)) return Run(RunGameAction); choose.PerformClick(); return Task.CompletedTask; }, true);
             gameAction.Width = 260;
-            games.Controls.Add(gameAction);
+            gameButtons.Controls.Add(gameAction);
             // A full check forces verification of every file. Afterwards an empty GameInspection
             // is stored, which RefreshGameLanguage reads as up to date and therefore shows the
             // play label.
-            games.Controls.Add(Button(UiText.Get("Полная проверка"), delegate { return Run(async delegate(CancellationToken token) { GameManifest manifest = await Manifest(token); ClientEngine engine = Engine(); await Task.Run(delegate { return engine.UpdateGameAsync(manifest, true, token); }, token); gameInspection = new GameInspection(); RefreshGameLanguage(); }); }, false));
-            games.Controls.Add(Button(UiText.Get("Восстановить WTF"), RestoreWtf, false));
-            games.Controls.Add(Button(UiText.Get("Копия WTF"), delegate { return Run(delegate(CancellationToken token) { ClientEngine engine = Engine(); return Task.Run(delegate { BackupWtf(engine, token); }, token); }); }, false));
-            instructions.Controls.Add(games); instructions.Controls.Add(log); game.Controls.Add(instructions);
-            Panel onlyAddons = new Panel { Text = UiText.Get("Аддоны"), Padding = new Padding(10), BackColor = panel };
+            gameButtons.Controls.Add(Button(UiText.Get("Полная проверка"), delegate { return Run(async delegate(CancellationToken token) { GameManifest manifest = await Manifest(token); ClientEngine engine = Engine(); await Task.Run(delegate { return engine.UpdateGameAsync(manifest, true, token); }, token); gameInspection = new GameInspection(); RefreshGameLanguage(); }); }, false));
+            gameButtons.Controls.Add(Button(UiText.Get("Восстановить WTF"), RestoreWtf, false));
+            gameButtons.Controls.Add(Button(UiText.Get("Копия WTF"), delegate { return Run(delegate(CancellationToken token) { ClientEngine engine = Engine(); return Task.Run(delegate { BackupWtf(engine, token); }, token); }); }, false));
+            gameLayout.Controls.Add(gameButtons); gameLayout.Controls.Add(log); gamePage.Controls.Add(gameLayout);
+            Panel addonPage = new Panel { Text = UiText.Get("Аддоны"), Padding = new Padding(10), BackColor = panel };
             TableLayoutPanel addonLayout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 };
             addonLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); addonLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 80));
             addons.Columns.Add(UiText.Get("Аддон"), 285); addons.Columns.Add(UiText.Get("Версия"), 110); addons.Columns.Add(UiText.Get("Состояние"), 220);
@@ -112,26 +112,26 @@ namespace BrabeRex.Lite
             addonActions.Controls.Add(Button(UiText.Get("Обновить каталог"), delegate { return Run(LoadAddons); }, false));
             addonActions.Controls.Add(Button(UiText.Get("Установить / обновить"), delegate { return ChangeAddon(false); }, false));
             addonActions.Controls.Add(Button(UiText.Get("Удалить аддон"), delegate { return ChangeAddon(true); }, false));
-            addonLayout.Controls.Add(addons); addonLayout.Controls.Add(addonActions); onlyAddons.Controls.Add(addonLayout);
-            Panel tab = new Panel { Text = UiText.Get("Настройки"), Padding = new Padding(16), BackColor = panel };
-            FlowLayoutPanel tabContent = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
-            tabContent.Controls.Add(new Label { Text = UiText.Get("Служебные данные: LocalAppData → brabeRex Launcher Lite\nПеред изменениями закройте игру и основной лаунчер через трей.\nРезервные копии обновлений сохраняются; WTF и ручные аддоны вне выбранного пакета не удаляются."), Width = 700, Height = 85, ForeColor = Color.WhiteSmoke });
-            AddLanguagePreference(tabContent);
-            AddPreference(tabContent, UiText.Get("Крестик — свернуть в трей"), preferences.CloseToTray, delegate(bool value) { preferences.CloseToTray = value; });
-            AddPreference(tabContent, UiText.Get("Сворачивать в трей кнопкой сворачивания"), preferences.MinimizeToTray, delegate(bool value) { preferences.MinimizeToTray = value; });
-            AddPreference(tabContent, UiText.Get("Очищать Cache перед запуском игры"), preferences.ClearCache, delegate(bool value) { preferences.ClearCache = value; });
-            AddPreference(tabContent, UiText.Get("Автоматически проверять обновления Lite"), preferences.CheckUpdates, delegate(bool value) { preferences.CheckUpdates = value; });
-            tabContent.AutoScroll = true;
-            tabContent.Controls.Add(Button(UiText.Get("Выход из лаунчера"), delegate { RequestExit(); return Task.CompletedTask; }, false));
-            tabContent.Controls.Add(Button(UiText.Get("Проверить обновление Lite"), delegate { return Run(CheckSelfUpdate); }, false));
-            tabContent.Controls.Add(Button(UiText.Get("Сохранить диагностику"), delegate { SaveFileDialog dialog = new SaveFileDialog { Filter = "Markdown|*.md", FileName = "brabeRex-Lite-diagnostics.md" }; using (dialog) if (dialog.ShowDialog(this) == DialogResult.OK) File.WriteAllText(dialog.FileName, log.Text, new UTF8Encoding(false)); return Task.CompletedTask; }, false));
-            tab.Controls.Add(tabContent);
-            tabs.AddPages(game, onlyAddons, tab);
+            addonLayout.Controls.Add(addons); addonLayout.Controls.Add(addonActions); addonPage.Controls.Add(addonLayout);
+            Panel settingsPage = new Panel { Text = UiText.Get("Настройки"), Padding = new Padding(16), BackColor = panel };
+            FlowLayoutPanel settingsContent = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+            settingsContent.Controls.Add(new Label { Text = UiText.Get("Служебные данные: LocalAppData → brabeRex Launcher Lite\nПеред изменениями закройте игру и основной лаунчер через трей.\nРезервные копии обновлений сохраняются; WTF и ручные аддоны вне выбранного пакета не удаляются."), Width = 700, Height = 85, ForeColor = Color.WhiteSmoke });
+            AddLanguagePreference(settingsContent);
+            AddPreference(settingsContent, UiText.Get("Крестик — свернуть в трей"), preferences.CloseToTray, delegate(bool value) { preferences.CloseToTray = value; });
+            AddPreference(settingsContent, UiText.Get("Сворачивать в трей кнопкой сворачивания"), preferences.MinimizeToTray, delegate(bool value) { preferences.MinimizeToTray = value; });
+            AddPreference(settingsContent, UiText.Get("Очищать Cache перед запуском игры"), preferences.ClearCache, delegate(bool value) { preferences.ClearCache = value; });
+            AddPreference(settingsContent, UiText.Get("Автоматически проверять обновления Lite"), preferences.CheckUpdates, delegate(bool value) { preferences.CheckUpdates = value; });
+            settingsContent.AutoScroll = true;
+            settingsContent.Controls.Add(Button(UiText.Get("Выход из лаунчера"), delegate { RequestExit(); return Task.CompletedTask; }, false));
+            settingsContent.Controls.Add(Button(UiText.Get("Проверить обновление Lite"), delegate { return Run(CheckSelfUpdate); }, false));
+            settingsContent.Controls.Add(Button(UiText.Get("Сохранить диагностику"), delegate { SaveFileDialog dialog = new SaveFileDialog { Filter = "Markdown|*.md", FileName = "brabeRex-Lite-diagnostics.md" }; using (dialog) if (dialog.ShowDialog(this) == DialogResult.OK) File.WriteAllText(dialog.FileName, log.Text, new UTF8Encoding(false)); return Task.CompletedTask; }, false));
+            settingsPage.Controls.Add(settingsContent);
+            tabs.AddPages(gamePage, addonPage, settingsPage);
             TableLayoutPanel bottom = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 }; bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
             // Cancel only signals the token. The operation stops at its next cancellation check,
             // and Run then restores the UI.
             bottom.Controls.Add(status); bottom.Controls.Add(cancel, 1, 0); Style(cancel); cancel.Click += delegate { status.Text = UiText.Get("Отмена — завершение безопасного этапа…"); if (active != null) active.Cancel(); };
-            layout.Controls.Add(hero); layout.Controls.Add(content); layout.Controls.Add(tabs); layout.Controls.Add(bottom); layout.Controls.Add(bar);
+            layout.Controls.Add(hero); layout.Controls.Add(folderRow); layout.Controls.Add(tabs); layout.Controls.Add(bottom); layout.Controls.Add(bar);
             Controls.Add(layout);
             folder.BackColor = panel; folder.ForeColor = Color.Gainsboro; folder.BorderStyle = BorderStyle.FixedSingle;
             // Any folder change makes the previous inspection stale. An addon refresh failure is
