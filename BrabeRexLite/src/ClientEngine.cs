@@ -35,8 +35,8 @@ namespace BrabeRex.Lite
                 // override too, so both stores stay inside the same folder.
                 if (mainOverride != null) return mainOverride;
                 string directory;
-                using (var d = System.Security.Cryptography.SHA256.Create())
-                    directory = BitConverter.ToString(d.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Root.ToLowerInvariant()))).Replace("-", "").ToLowerInvariant();
+                using (var sha = System.Security.Cryptography.SHA256.Create())
+                    directory = BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Root.ToLowerInvariant()))).Replace("-", "").ToLowerInvariant();
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "brabeRex Launcher", "clients", directory);
             }
         }
@@ -454,7 +454,7 @@ namespace BrabeRex.Lite
                 // The folders touched are the package's folders, plus the folders it removes, plus
                 // any folders the existing record owns. This set is later pruned as well.
                 var folders = new HashSet<string>(package.Folders.Concat(package.RemoveFolders), StringComparer.OrdinalIgnoreCase);
-                if (owned != null) { var owner = owned["folders"] as JArray; if (owner == null) throw new InvalidDataException("Invalid addon ownership state"); foreach (var f in owner) folders.Add(Rules.Folder(f)); }
+                if (owned != null) { var ownedFolders = owned["folders"] as JArray; if (ownedFolders == null) throw new InvalidDataException("Invalid addon ownership state"); foreach (var f in ownedFolders) folders.Add(Rules.Folder(f)); }
                 // Any overlap with folders owned by another add-on stops the change, so one add-on
                 // never deletes another add-on's files.
                 foreach (var other in state.Properties().Where(p => p.Name != package.Id))
