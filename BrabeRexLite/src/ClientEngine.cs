@@ -500,9 +500,8 @@ namespace BrabeRex.Lite
                     else state[package.Id] = new JObject { ["removed"] = true, ["folders"] = new JArray() };
                     progress(UiText.Get("Применение аддона с резервной копией…"));
                     token.ThrowIfCancellationRequested(); ClientLease.CheckProcesses();
-                    // The state is passed to the transaction as its receipt, which appears to be how
-                    // it is saved together with the files. With no file changes it is written
-                    // directly.
+                    // The state is passed to the transaction as its receipt, so it is saved
+                    // together with the files. With no file changes it is written directly.
                     if (changes.Count > 0) ApplySafely(AddonTransaction, changes.Values, token, state); else SaveObject(FileInspection.Resolve(Store, "addons/state.json"), state);
                 }
                 // The extracted copy is not needed once the change is applied or has failed.
