@@ -506,7 +506,7 @@ namespace BrabeRex.Lite
             // Without a folder, only catalog entries are listed. With one, installed addons that
             // are no longer in the catalog are appended as retired, and removal is their only
             // state.
-            foreach (AddonPackage package in folder.Text.Length == 0 ? packages : (System.Collections.Generic.IEnumerable<AddonPackage>)packages.Concat(Engine().RetiredAddons(packages)))
+            foreach (AddonPackage package in folder.Text.Length == 0 ? packages : packages.Concat(Engine().RetiredAddons(packages)))
             {
                 // Engine() throws when no folder is set; the length checks keep this path from
                 // calling it in that case.
