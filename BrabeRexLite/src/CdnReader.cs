@@ -28,7 +28,7 @@ namespace BrabeRex.Lite
         {
             // The per-request 30 second limit below takes the place of HttpClient's timeout.
             client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
-            client.DefaultRequestHeaders.UserAgent.ParseAdd("brabeRex-Lite/1.0.2");
+            client.DefaultRequestHeaders.UserAgent.ParseAdd("brabeRex-Lite/" + LiteUpdater.CurrentVersion);
         }
 
         public async Task<string> ReadAsync(string url, int maxBytes, CancellationToken token)
